@@ -1,0 +1,9 @@
+namespace TalvoTor
+{
+	public enum PermissionLevel
+	{
+		Host,
+		Cloud,
+		External
+	}
+}
