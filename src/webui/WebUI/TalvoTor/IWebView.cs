@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace TalvoTor
 {
-	public interface IWebView
+	public partial interface IWebView
 	{
 		HostBase Host { get; set; }
 
