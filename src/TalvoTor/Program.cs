@@ -56,7 +56,7 @@ namespace TalvoTor {
         [DllImport("user32.dll")]
         public static extern bool SetForegroundWindow(IntPtr hWnd);
 
-        private static string ExpandVersinSegment(Match m) {
+        private static string ExpandVersionSegment(Match m) {
             return String.Format("{0:D3}", Convert.ToInt32(m.Value));
         }
 
@@ -72,8 +72,8 @@ namespace TalvoTor {
                     foreach (XmlNode node in nodes) {
                         var latestVersion = node.Attributes["version"]?.Value;
                         if (!string.IsNullOrEmpty(latestVersion) && latestVersion != currentVersion) {
-                            var latest = Regex.Replace(latestVersion, @"\d+", ExpandVersinSegment);
-                            var current = Regex.Replace(currentVersion, @"\d+", ExpandVersinSegment);
+                            var latest = Regex.Replace(latestVersion, @"\d+", ExpandVersionSegment);
+                            var current = Regex.Replace(currentVersion, @"\d+", ExpandVersionSegment);
                             if (latest.CompareTo(current) == 1 &&
 System.Windows.Forms.MessageBox.Show(
   "Update " + latestVersion +
