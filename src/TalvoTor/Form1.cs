@@ -281,36 +281,27 @@ namespace TalvoTor {
         public W7Host(IWebView webView) : base(webView) { }
 
         public override string GetAppDataPath(string relativePath = "") {
-            var s = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelsaLia", "TalvoTor", relativePath);
-            return s;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelsaLia", "TalvoTor", relativePath);
         }
 
         public override string GetAppDataUrl(string relativePath) {
-            var s = Path.Combine(GetAppDataPath(""), relativePath);
-            return s;
+            return Path.Combine(GetAppDataPath(""), relativePath);
         }
 
         public override string GetAppDataUrlRoot() {
-            var url = GetAppDataUrl("");
-            url = Uri.EscapeUriString(new Uri(url).ToString());
-            return url;
+            return Uri.EscapeUriString(new Uri(GetAppDataUrl("")).ToString());
         }
 
         public override string GetSystemPath(string relativePath = "") {
-            var url = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relativePath.Replace('/', '\\'));
-            return url;
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relativePath.Replace('/', '\\'));
         }
 
         public override string GetSystemUrl(string relativePath = "") {
-            var url = GetSystemPath(relativePath);
-            url = new Uri(url).ToString();
-            return url;
+            return new Uri(GetSystemPath(relativePath)).ToString();
         }
 
         public override string GetSystemUrlRoot() {
-            var url = GetSystemUrl("");
-            url = Uri.EscapeUriString(new Uri(url).ToString());
-            return url;
+            return Uri.EscapeUriString(new Uri(GetSystemUrl("")).ToString());
         }
 
         public override void OpenExternalBrowser(string url) {
